@@ -1,0 +1,6 @@
+namespace LanviVo.Core.Models.Messages;
+
+/// <summary>
+/// Asks the UI to open the device with this identifier.
+/// </summary>
+public record NavigateToDeviceMessage(int DeviceId);
