@@ -201,7 +201,7 @@ public partial class App : MauiApp
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 // Any state other than arrival is reported as a disconnect.
-                if (args.State == UsbStateChange.DeviceArrival)
+                if (args.State == UsbStateChange.Arrived)
                 {
                     WeakReferenceMessenger.Default.Send(new UsbConnectedMessage(args.Disk.Name));
                 }

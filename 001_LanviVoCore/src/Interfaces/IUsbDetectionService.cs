@@ -3,57 +3,24 @@ using LanviVo.Core.Models.Usb;
 namespace LanviVo.Core.Interfaces;
 
 /// <summary>
-/// Service responsible for detecting USB drives with the required marker files
+/// Service responsible for detecting USB drives with the required marker files.
+/// Dispose to stop receiving DeviceChanged events for attached disks.
 /// </summary>
-public interface IUsbDetectionService
+public interface IUsbDetectionService : IDisposable
 {
-    /// <summary>
-    /// Scans for USB drives that have the required marker files
-    /// </summary>
-    /// <returns>List of detected USB disks with their information</returns>
-    Task<List<UsbDisk>> ScanForUsbDrivesAsync();
+    event EventHandler<UsbDeviceChangedEventArgs>? DeviceChanged;
+    IReadOnlyList<UsbDisk> GetAvailableDisks();
+    bool IsSupported { get; }
+}
 
+public enum UsbStateChange
+{
+    Arrived,
     /// <summary>
-    /// Validates if a specific drive path is a valid signed Vital USB drive
+    /// Removed may also arrive for a sibling volume on the same multi-volume disk.
+    /// Removed ! be carefull !! on a Disk , with several logical volumes, arrive from a sibling volume from the same disk!
     /// </summary>
-    /// <param name="drivePath">Path to the drive to validate</param>
-    /// <returns>UsbDisk object if valid, null if not</returns>
-    Task<UsbDisk?> ValidateUsbDriveAsync(string drivePath);
-
-    /// <summary>
-    /// Reads the vital data file from a USB drive
-    /// </summary>
-    /// <param name="drivePath">Path to the USB drive</param>
-    /// <returns>Parsed vital data or null if not found/invalid</returns>
-    Task<VitalDataFile?> ReadVitalDataFileAsync(string drivePath);
-
-    /// <summary>
-    /// Checks if USB drives are currently connected
-    /// </summary>
-    /// <returns>True if at least one valid Vital USB drive is connected</returns>
-    Task<bool> HasValidUsbDrivesAsync();
-
-    /// <summary>
-    /// Event fired when USB drives are detected or removed
-    /// </summary>
-    event EventHandler<UsbDeviceChangedEventArgs>? UsbDeviceChanged;
-
-    /// <summary>
-    /// Starts monitoring USB drives for changes
-    /// </summary>
-    void StartMonitoring();
-
-    /// <summary>
-    /// Stops monitoring USB drives
-    /// </summary>
-    void StopMonitoring();
-    
-    /// <summary>
-    /// Checks which programs from the USB drive exist in Downloads and launch links exist in AppData
-    /// </summary>
-    /// <param name="usbDriveLetter">USB drive letter to read program installer file from</param>
-    /// <returns>List of program information for existing programs</returns>
-    Task<List<ProgramInfo>> GetExistingProgramsAsync(string? usbDriveLetter = null);
+    Left
 }
 
 /// <summary>
@@ -63,7 +30,7 @@ public class UsbDeviceChangedEventArgs : EventArgs
 {
     public UsbDisk Disk { get; }
     /// <summary>
-    /// Tells handlers which kind of change Disk went through, since UsbDeviceChanged is raised both
+    /// Tells handlers which kind of change Disk went through, since DeviceChanged is raised both
     /// when drives are detected and when they are removed.
     /// </summary>
     public UsbStateChange State { get; }

@@ -47,6 +47,7 @@ public class UploadService
     /// </summary>
     public async Task UploadPackageToUsbAsync(
         int packageId,
+        int deviceId,
         string serialNumber,
         string usbDrivePath,
         IProgress<UploadProgress> progress,
@@ -114,7 +115,7 @@ public class UploadService
             progress.Report(new UploadProgress(0.9, L("UploadProgressFinalizing")));
             // This is reached only after the copy succeeds; a failure inside it is only logged and
             // does not fail the upload.
-            await MarkDeviceUpToDateAsync(packageId);
+            await MarkDeviceUpToDateAsync(deviceId);
 
             progress.Report(new UploadProgress(1.0, L("UploadComplete")));
             _logger.LogInformation("Upload completed successfully for package {Id}", packageId);
@@ -160,9 +161,6 @@ public class UploadService
         throw new InvalidOperationException(string.Format(L("UploadErrorNotZipBody"), packageId, textResponse));
     }
 
-    /// <summary>
-    /// This receives the package id from its caller, and sends it as the device id.
-    /// </summary>
     private async Task MarkDeviceUpToDateAsync(int deviceId)
     {
         try

@@ -48,12 +48,12 @@ public partial class UserService : ObservableObject
             var saved = await _credentialStore.GetCredentialsAsync();
             if (saved is not null)
             {
-                UserName = saved.Value.Username;
+                UserName = saved.Value.UserName;
                 Password = saved.Value.Password;
                 // RememberMe is set so that the next successful login saves the restored
                 // credentials again.
                 RememberMe = true;
-                _logger.LogInformation("Credentials restored for user {UserName}", saved.Value.Username);
+                _logger.LogInformation("Credentials restored for user {UserName}", saved.Value.UserName);
             }
         }
         catch (Exception ex)

@@ -138,8 +138,8 @@ public partial class DashboardViewModel : ObservableObject,
     {
         await PackagePanel.LoadPackagesAsync(device.Id, device.SerialNumber, device.ProgramPackageIds);
         await ProgramCatalog.LoadProgramsAsync(device.Id.ToString(),
-            activeProgramId: device.ProgramId,
-            selectedDeviceSerial: device.SerialNumber);
+            devicePurchasedProgramIdsJson: device.ProgramId,
+            deviceSerial: device.SerialNumber);
     }
 
     [RelayCommand]

@@ -386,6 +386,7 @@ public partial class PackageManagementViewModel : ObservableObject, IRecipient<A
         {
             await _uploadService.UploadPackageToUsbAsync(
                 package.Id,
+                _currentDeviceId.Value,
                 _currentSerialNumber ?? string.Empty,
                 ConnectedDiskName,
                 progress);
@@ -460,7 +461,7 @@ public partial class PackageManagementViewModel : ObservableObject, IRecipient<A
             && _currentSerialNumber != null && _currentSerialNumber == _connectedDeviceSerial;
     }
 
-    public void SetUsbState(bool connected, string? diskName, string? connectedDeviceSerial)
+    public void SetUsbState(bool connected, string? diskName = null, string? connectedDeviceSerial = null)
     {
         IsUsbConnected = connected;
         ConnectedDiskName = diskName;

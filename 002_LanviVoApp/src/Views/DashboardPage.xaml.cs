@@ -13,6 +13,7 @@ public partial class DashboardPage : ContentPage
         InitializeComponent();
         _viewModel = viewModel;
         BindingContext = viewModel;
+        CartItemsList.ItemTemplate = CreateCartItemTemplate();
         _viewModel.PackagePanel.EditingPrograms.CollectionChanged += OnEditingProgramsChanged;
     }
 
