@@ -57,7 +57,7 @@ namespace LanviVo.App
                     fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
                     fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemibold");
                 })
-                .Services.AddHttpClient("FenmeDor", client =>
+                .Services.AddHttpClient("VitalApi", client =>
                 {
                     // Without a configured address the client falls back to this one; the value
                     // must be an absolute URI ending in a slash, or relative request paths drop

@@ -1,6 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using LanviVo.Core.Models.Messages;
@@ -13,15 +15,18 @@ namespace LanviVo.Core.Services;
 public partial class SignalRClientService : ObservableObject, IAsyncDisposable
 {
     private readonly ILogger<SignalRClientService> _logger;
+    private readonly string _hubUrl;
     private HubConnection? _connection;
     private int? _registeredUserId;
 
     [ObservableProperty]
     private bool _isConnected;
 
-    public SignalRClientService(ILogger<SignalRClientService> logger)
+    public SignalRClientService(ILogger<SignalRClientService> logger, IConfiguration configuration)
     {
         _logger = logger;
+        // The hub address sits beside the API's base address in the settings.
+        _hubUrl = configuration["FenmeDor:HubUrl"] ?? "https://api.devicecloud.example/signalr";
     }
 
     /// <summary>
@@ -32,7 +37,7 @@ public partial class SignalRClientService : ObservableObject, IAsyncDisposable
         // Each call builds a new connection and overwrites the previous one without stopping it,
         // so this is meant to be called once per service instance.
         _connection = new HubConnectionBuilder()
-            .WithUrl("https://api.devicecloud.example/signalr")
+            .WithUrl(_hubUrl)
             .WithAutomaticReconnect(new ExponentialBackoffRetryPolicy())
             .Build();
 
