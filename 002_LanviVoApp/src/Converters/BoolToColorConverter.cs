@@ -37,12 +37,12 @@ public class BoolToColorConverter : IValueConverter
         try
         {
             // Hex strings go through Color.FromArgb, e.g. "#FF0000"; other names are looked up as
-            // static properties of Colors, e.g. "LimeGreen".
+            // static fields of Colors, e.g. "LimeGreen".
             if (colorStr.StartsWith('#'))
                 return Color.FromArgb(colorStr);
 
             var colorsType = typeof(Colors);
-            var field = colorsType.GetProperty(colorStr, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+            var field = colorsType.GetField(colorStr, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
             if (field?.GetValue(null) is Color color)
                 return color;
 
