@@ -131,6 +131,19 @@ public class CatalogTests
     }
 
     [Fact]
+    public async Task ApiService_LoadsTheProgramListAtStart()
+    {
+        await using var app = await TestApp.StartAsync();
+        var api = app.Get<ApiService>();
+
+        await api.InitializeAsync();
+
+        Assert.True(api.IsReady);
+        Assert.Equal("Evening Calm", api.ProgramList.Single(p => p.Id == 1).Name);
+        Assert.Equal(6, api.ProgramList.Count);
+    }
+
+    [Fact]
     public async Task PurchaseService_GivesThePurchaseUrlStatusAndLocalizedPurchasedList()
     {
         await using var app = await TestApp.StartAsync();
