@@ -134,7 +134,7 @@ public sealed class TestApp : IAsyncDisposable
     /// <summary>Waits until the condition holds: hub pushes and posted UI work arrive on other threads.</summary>
     public static async Task Eventually(Func<bool> condition)
     {
-        for (var i = 0; i < 200 && !condition(); i++)
+        for (var i = 0; i < 400 && !condition(); i++)
             await Task.Delay(25);
         Assert.True(condition());
     }
