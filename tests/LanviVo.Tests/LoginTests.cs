@@ -74,4 +74,19 @@ public class LoginTests
         Assert.True(login.RememberMe);
         Assert.Equal(TestApp.Anna, login.Email);
     }
+
+    [Fact]
+    public async Task SavedCredentials_LoggedInBeforeTheHubStarts_StillGetTheUsersPushes()
+    {
+        await using var app = await TestApp.StartAsync();
+        app.Credentials.Saved = (TestApp.Anna, TestApp.AnnaPassword);
+        await app.Get<Core.ViewModels.LoginViewModel>().InitializeAsync();
+        await app.Get<SignalRClientService>().StartAsync();
+        string? pushed = null;
+        WeakReferenceMessenger.Default.Register<DeviceUpdateAvailableMessage>(this, (_, m) => pushed = m.SerialNumber);
+
+        await app.PostAsync("/test/devices/VB000001-AAAA0001/test");
+
+        await TestApp.Eventually(() => pushed == "VB000001-AAAA0001");
+    }
 }

@@ -150,6 +150,10 @@ public partial class SignalRClientService : ObservableObject, IAsyncDisposable
             await _connection.StartAsync(ct);
             IsConnected = true;
             _logger.LogInformation("SignalR connected");
+            if (_registeredUserId.HasValue)
+            {
+                await RegisterUserAsync(_registeredUserId.Value);
+            }
         }
         catch (Exception ex)
         {
@@ -162,8 +166,8 @@ public partial class SignalRClientService : ObservableObject, IAsyncDisposable
     /// </summary>
     public async Task RegisterUserAsync(int userId)
     {
-        // The id is stored before the state check so a call made while disconnected is replayed by
-        // the Reconnected handler instead of being lost.
+        // The id is stored before the state check so a call made while disconnected is sent once the
+        // first connection is up, and again by the Reconnected handler, instead of being lost.
         _registeredUserId = userId;
         if (_connection?.State != HubConnectionState.Connected)
         {
