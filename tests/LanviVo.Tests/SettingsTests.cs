@@ -1,8 +1,10 @@
 using System.Globalization;
+using LanviVo.App.Views;
 using LanviVo.Core.Interfaces;
 using LanviVo.Core.ViewModels;
 using LanviVo.Platform.Windows.Update;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Maui.Controls;
 
 namespace LanviVo.Tests;
 
@@ -121,6 +123,17 @@ public class SettingsTests
         Assert.Equal("hu", app.Get<ILocalizationService>().CurrentCulture);
         Assert.Equal("hu", CultureInfo.CurrentUICulture.Name);
         Assert.Equal("Frissítések keresése", settings.UpdateButtonText);
+    }
+
+    [Fact]
+    public async Task SettingsPage_ListsTheLanguagesByTitle()
+    {
+        await using var app = await TestApp.StartAsync(server: false);
+        var (settings, _, _) = Open(app);
+
+        var picker = new SettingsPage(settings).GetVisualTreeDescendants().OfType<Picker>().Single();
+
+        Assert.Equal(settings.LanguageOptions.Select(o => o.Title), picker.Items);
     }
 
     [Fact]

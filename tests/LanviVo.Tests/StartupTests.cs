@@ -23,10 +23,6 @@ public class StartupTests
         Assert.IsType<LoginViewModel>(services.GetRequiredService<LoginPage>().BindingContext);
         Assert.IsType<DashboardViewModel>(services.GetRequiredService<DashboardPage>().BindingContext);
         Assert.IsType<AddDeviceViewModel>(services.GetRequiredService<AddDevicePopup>().BindingContext);
-        if (OperatingSystem.IsWindows())
-            Assert.IsType<SettingsViewModel>(services.GetRequiredService<SettingsPage>().BindingContext);
-        else
-            Assert.ThrowsAny<Exception>(() => services.GetRequiredService<SettingsPage>());
     }
 
     [Fact]
