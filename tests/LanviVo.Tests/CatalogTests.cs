@@ -13,6 +13,7 @@ public class CatalogTests
     public async Task Catalog_LoadsForTheSelectedDeviceWithNamesInTheCurrentLanguage()
     {
         await using var app = await TestApp.StartAsync();
+        await app.PayAsync(1);
         app.Get<ILocalizationService>().SetCulture("hu");
         var catalog = (await DashboardTests.OpenAsync(app)).ProgramCatalog;
 
@@ -27,6 +28,7 @@ public class CatalogTests
     public async Task Filters_BySearchCategoryAndStatus()
     {
         await using var app = await TestApp.StartAsync();
+        await app.PayAsync(1);
         var catalog = (await DashboardTests.OpenAsync(app)).ProgramCatalog;
 
         catalog.SearchText = "sleep";
@@ -122,7 +124,7 @@ public class CatalogTests
 
         await catalog.CheckoutCommand.ExecuteAsync(null);
         var order = app.Browser.LastResponse!.Headers.GetValues("X-Order-Id").Single();
-        await app.PostAsync($"/test/orders/{order}/pay");
+        await app.PayAsync(long.Parse(order));
 
         await TestApp.Eventually(() => stress.IsPurchased && catalog.CartCount == 0);
         Assert.True(stress.CanAddToPackage);
@@ -147,6 +149,7 @@ public class CatalogTests
     public async Task PurchaseService_GivesThePurchaseUrlStatusAndLocalizedPurchasedList()
     {
         await using var app = await TestApp.StartAsync();
+        await app.PayAsync(1);
         var purchases = app.Get<PurchaseService>();
         app.Get<ILocalizationService>().SetCulture("hu");
 

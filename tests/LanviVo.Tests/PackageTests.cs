@@ -9,6 +9,7 @@ public class PackageTests
 {
     private static async Task<DashboardViewModel> OpenAsync(TestApp app)
     {
+        await app.PayAsync(1);
         var dashboard = await DashboardTests.OpenAsync(app);
         await TestApp.Eventually(() => dashboard.PackagePanel.Packages.Count == 1);
         return dashboard;

@@ -120,6 +120,9 @@ public sealed class TestApp : IAsyncDisposable
         return response;
     }
 
+    /// <summary>Pays an order (Anna's seeded order 1 holds programs 1 and 2 for device 1) as a test's own step.</summary>
+    public Task PayAsync(long orderId) => PostAsync($"/test/orders/{orderId}/pay");
+
     public async ValueTask DisposeAsync()
     {
         // The view models of one test stop receiving messages before the next test starts.
