@@ -50,7 +50,7 @@ namespace CommunityToolkit.Maui.Converters
     public class InvertedBoolConverter : IValueConverter
     {
         public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is bool b ? !b : value;
-        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Convert(value, targetType, parameter, culture);
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
     }
 
     public class IsStringNotNullOrEmptyConverter : IValueConverter
@@ -64,6 +64,6 @@ namespace CommunityToolkit.Maui.Converters
         public object? TrueObject { get; set; }
         public object? FalseObject { get; set; }
         public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is true ? TrueObject : FalseObject;
-        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Equals(value, TrueObject);
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
     }
 }

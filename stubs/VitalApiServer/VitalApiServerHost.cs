@@ -2,7 +2,8 @@
 // REST routes, the SignalR hub at /signalr, the shop pages and the test-only pay/notify routes.
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
-using VitalApiServer;
+
+namespace VitalApiServer;
 
 public static class VitalApiServerHost
 {
@@ -15,64 +16,62 @@ public static class VitalApiServerHost
         builder.Services.AddSignalR();
         builder.Services.AddSingleton(VitalApiState.Load());
         var app = builder.Build();
-        var s = app.Services.GetRequiredService<VitalApiState>();
+        var state = app.Services.GetRequiredService<VitalApiState>();
         var hub = app.Services.GetRequiredService<IHubContext<VitalHub>>();
         var empty = Results.Ok();
-        var nf = Results.NotFound();
+        var notFound = Results.NotFound();
 
         app.MapHub<VitalHub>("/signalr");
 
         // User
         app.MapPost("api/User/loginuser", (HttpContext ctx, string? userName, string? password) =>
         {
-            (int id, int retry) r;
-            lock (s.Lock) r = s.Login(userName ?? "", password ?? "", DateTime.UtcNow);
-            if (r.retry == 0) return Results.Json(r.id);
-            ctx.Response.Headers.RetryAfter = r.retry.ToString();
+            (int id, int retry) result;
+            lock (state.Lock) result = state.Login(userName ?? "", password ?? "", DateTime.UtcNow);
+            if (result.retry == 0) return Results.Json(result.id);
+            ctx.Response.Headers.RetryAfter = result.retry.ToString();
             return Results.StatusCode(429);
         });
-        app.MapGet("api/User/getuserdevices", (int userId) => { lock (s.Lock) return s.Devices.Where(d => d.UserId == userId).ToList(); });
+        app.MapGet("api/User/getuserdevices", (int userId) => { lock (state.Lock) return state.Devices.Where(d => d.UserId == userId).ToList(); });
 
         // Device
-        app.MapGet("api/Device", () => { lock (s.Lock) return s.Devices.ToList(); });
-        app.MapGet("api/Device/{id:int}", (int id) => { lock (s.Lock) return s.DeviceById(id) is { } d ? Results.Json(d) : nf; });
-        app.MapGet("api/Device/serial/{serialNumber}", (string serialNumber) => { lock (s.Lock) return s.DeviceBySerial(serialNumber) is { } d ? Results.Json(d) : nf; });
+        app.MapGet("api/Device/serial/{serialNumber}", (string serialNumber) => { lock (state.Lock) return state.DeviceBySerial(serialNumber) is { } device ? Results.Json(device) : notFound; });
         app.MapPost("api/Device/register", (string deviceSerialNumber) =>
         {
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceBySerial(deviceSerialNumber) is { } d) return d;
-                d = new Device { Id = s.Devices.Select(x => x.Id).DefaultIfEmpty().Max() + 1, SerialNumber = deviceSerialNumber };
-                s.Devices.Add(d);
-                return d;
+                if (state.DeviceBySerial(deviceSerialNumber) is { } device) return device;
+                device = new Device { Id = state.Devices.Select(x => x.Id).DefaultIfEmpty().Max() + 1, SerialNumber = deviceSerialNumber };
+                state.Devices.Add(device);
+                return device;
             }
         });
-        app.MapGet("api/Device/getregistrationfile", (int deviceid) => { lock (s.Lock) return s.DeviceById(deviceid) is { } d ? Results.Json(VitalApiState.RegistrationFile(d)) : nf; });
+        app.MapGet("api/Device/getregistrationfile", (int deviceid) => { lock (state.Lock) return state.DeviceById(deviceid) is { } device ? Results.Json(VitalApiState.RegistrationFile(device)) : notFound; });
         app.MapPost("api/Device/addusertodevice", (int userId, int deviceId) =>
         {
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceById(deviceId) is not { } d || (userId != 0 && s.Users.All(u => u.Id != userId))) return nf;
-                d.UserId = userId;
+                if (state.DeviceById(deviceId) is not { } device || (userId != 0 && state.Users.All(u => u.Id != userId))) return notFound;
+                device.UserId = userId;
                 return Results.Json(true);
             }
         });
         app.MapPost("api/Device/makeuptodatedevice", (int deviceId, string? packageName) =>
         {
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceById(deviceId) is not { } d) return nf;
-                if (!string.IsNullOrEmpty(packageName)) d.Status = packageName;
+                if (state.DeviceById(deviceId) is not { } device) return notFound;
+                if (!string.IsNullOrEmpty(packageName)) device.Status = packageName;
                 return Results.Json(true);
             }
         });
 
         // Program
-        app.MapGet("api/Program/programs", () => { lock (s.Lock) return s.Programs.Select(p => new { p.Id, Name = VitalApiState.Text(p.Names, "en") }).ToList(); });
+        app.MapGet("api/Program/programs", () => { lock (state.Lock) return state.Programs.Select(p => new { p.Id, Name = VitalApiState.Text(p.Names, "en") }).ToList(); });
         app.MapGet("api/Program/localizedprograms", (string? lang) =>
         {
-            lock (s.Lock)
-                return s.Programs.Select(p => new
+            lock (state.Lock)
+                return state.Programs.Select(p => new
                 {
                     p.Id, p.ProgramId, p.VersionId, p.Price, p.MainCategoryId, p.CategoryId, p.SubCategoryId, p.HashString, p.DescId, p.TotalSecond,
                     MainCategoryName = VitalApiState.Text(p.MainCategoryNames, lang), CategoryName = VitalApiState.Text(p.CategoryNames, lang),
@@ -81,10 +80,10 @@ public static class VitalApiServerHost
         });
         app.MapGet("api/Program/purchased", (HttpRequest req, int userId) =>
         {
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                var orders = s.Orders.Where(o => o.UserId == userId).OrderBy(o => o.Id).ToList();
-                return orders.SelectMany(o => o.ProgramIds).Distinct().Select(s.ProgramByDbId).OfType<VitalProgram>().Select(p => new
+                var orders = state.Orders.Where(o => o.UserId == userId).OrderBy(o => o.Id).ToList();
+                return orders.SelectMany(o => o.ProgramIds).Distinct().Select(state.ProgramByDbId).OfType<VitalProgram>().Select(p => new
                 {
                     ProgramDbId = p.Id, p.ProgramId, IsPurchased = orders.Any(o => o.Paid && o.ProgramIds.Contains(p.Id)),
                     PurchaseUrl = $"{req.Scheme}://{req.Host}/cart/?add-to-cart={p.ProgramId}",
@@ -101,52 +100,50 @@ public static class VitalApiServerHost
         }
         app.MapGet("api/ProgramPackage/getdeviceprogrampackages", (int deviceId) =>
         {
-            lock (s.Lock) return s.DeviceById(deviceId) is null ? nf : Results.Json(s.Packages.Where(p => p.DeviceId == deviceId).Select(Pack).ToList());
+            lock (state.Lock) return state.DeviceById(deviceId) is null ? notFound : Results.Json(state.Packages.Where(p => p.DeviceId == deviceId).Select(Pack).ToList());
         });
         app.MapPost("api/ProgramPackage/programpackagecreate", async (HttpRequest req, int deviceId, string? packageName, bool? isAdviceByDoctor) =>
         {
             var ids = await ReadIds(req);
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceById(deviceId) is not { } d) return nf;
-                var id = Math.Max(100, s.Packages.Select(p => p.Id).DefaultIfEmpty().Max()) + 1;
-                s.Packages.Add(new Package { Id = id, DeviceId = deviceId, PackageName = packageName ?? "", ProgramIds = ids });
-                s.Sync(d);
+                if (state.DeviceById(deviceId) is not { } device) return notFound;
+                var id = Math.Max(100, state.Packages.Select(p => p.Id).DefaultIfEmpty().Max()) + 1;
+                state.Packages.Add(new Package { Id = id, DeviceId = deviceId, PackageName = packageName ?? "", ProgramIds = ids });
+                state.Sync(device);
                 return empty;
             }
         });
         app.MapPost("api/ProgramPackage/programpackageupdate", async (HttpRequest req, int deviceId, string? packageName, int packageId) =>
         {
             var ids = await ReadIds(req);
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceById(deviceId) is not { } d || s.Packages.FirstOrDefault(p => p.Id == packageId && p.DeviceId == deviceId) is not { } pk) return nf;
-                if (!string.IsNullOrEmpty(packageName)) pk.PackageName = packageName;
-                pk.ProgramIds = ids;
-                s.Sync(d);
+                if (state.DeviceById(deviceId) is not { } device || state.Packages.FirstOrDefault(p => p.Id == packageId && p.DeviceId == deviceId) is not { } package) return notFound;
+                if (!string.IsNullOrEmpty(packageName)) package.PackageName = packageName;
+                package.ProgramIds = ids;
+                state.Sync(device);
                 return empty;
             }
         });
         app.MapPost("api/ProgramPackage/programpackagedelete", (int deviceId, int packageId) =>
         {
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceById(deviceId) is not { } d || s.Packages.RemoveAll(p => p.Id == packageId && p.DeviceId == deviceId) == 0) return nf;
-                s.Sync(d);
+                if (state.DeviceById(deviceId) is not { } device || state.Packages.RemoveAll(p => p.Id == packageId && p.DeviceId == deviceId) == 0) return notFound;
+                state.Sync(device);
                 return empty;
             }
         });
         app.MapGet("api/ProgramPackage/programpackagedevicefile", (int programPackageId) =>
         {
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.Packages.FirstOrDefault(p => p.Id == programPackageId) is not { } pk || s.DeviceById(pk.DeviceId) is not { } d) return nf;
-                var programs = pk.ProgramIds.Select(s.ProgramByDbId).OfType<VitalProgram>().ToList();
-                return programs.Count == 0 ? Results.NoContent() : Results.File(VitalApiState.PackageFile(d.SerialNumber, programs), "application/zip", $"package-{pk.Id}.zip");
+                if (state.Packages.FirstOrDefault(p => p.Id == programPackageId) is not { } package || state.DeviceById(package.DeviceId) is not { } device) return notFound;
+                var programs = package.ProgramIds.Select(state.ProgramByDbId).OfType<VitalProgram>().ToList();
+                return programs.Count == 0 ? Results.NoContent() : Results.File(VitalApiState.PackageFile(device.SerialNumber, programs), "application/zip", $"package-{package.Id}.zip");
             }
         });
-
-        app.Map("api/{**rest}", () => nf);
 
         // Shop (never takes money)
         static IResult Page(string text, int status = 200) =>
@@ -156,13 +153,13 @@ public static class VitalApiServerHost
             var serial = ctx.Request.Query["DeviceSerial"].ToString();
             var wanted = ctx.Request.Query["add-to-cart"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             Order order;
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceBySerial(serial) is not { UserId: > 0 } d) return Page("Cart: unknown device or device has no owner", 404);
-                var ids = wanted.Select(w => s.Programs.FirstOrDefault(p => p.ProgramId.ToString() == w)?.Id).OfType<int>().Distinct().ToList();
+                if (state.DeviceBySerial(serial) is not { UserId: > 0 } device) return Page("Cart: unknown device or device has no owner", 404);
+                var ids = wanted.Select(w => state.Programs.FirstOrDefault(p => p.ProgramId.ToString() == w)?.Id).OfType<int>().Distinct().ToList();
                 if (ids.Count == 0) return Page("Cart: no known products", 404);
-                order = new Order { Id = s.Orders.Select(o => o.Id).DefaultIfEmpty().Max() + 1, UserId = d.UserId, DeviceId = d.Id, ProgramIds = ids };
-                s.Orders.Add(order);
+                order = new Order { Id = state.Orders.Select(o => o.Id).DefaultIfEmpty().Max() + 1, UserId = device.UserId, DeviceId = device.Id, ProgramIds = ids };
+                state.Orders.Add(order);
             }
             ctx.Response.Headers["X-Order-Id"] = order.Id.ToString();
             return Page($"Cart: order {order.Id}, programs [{string.Join(",", order.ProgramIds)}], unpaid");
@@ -172,29 +169,29 @@ public static class VitalApiServerHost
         // Test-only
         app.MapPost("test/orders/{id:long}/pay", async (long id) =>
         {
-            Order? o;
+            Order? order;
             List<string> shopIds;
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                o = s.Orders.FirstOrDefault(x => x.Id == id);
-                if (o == null) return nf;
-                o.Paid = true;
-                if (s.DeviceById(o.DeviceId) is { } d) s.Sync(d);
-                shopIds = o.ProgramIds.Select(s.ProgramByDbId).OfType<VitalProgram>().Select(p => p.ProgramId.ToString()).ToList();
+                order = state.Orders.FirstOrDefault(x => x.Id == id);
+                if (order == null) return notFound;
+                order.Paid = true;
+                if (state.DeviceById(order.DeviceId) is { } device) state.Sync(device);
+                shopIds = order.ProgramIds.Select(state.ProgramByDbId).OfType<VitalProgram>().Select(p => p.ProgramId.ToString()).ToList();
             }
-            var group = hub.Clients.Group($"user-{o.UserId}");
-            await group.SendAsync("PurchaseFlowProcessing", JsonSerializer.Serialize(new { userId = o.UserId, orderId = o.Id, orderNumber = o.Id.ToString(), phase = "processing" }));
-            await group.SendAsync("PurchaseFlowCompleted", JsonSerializer.Serialize(new { userId = o.UserId, orderId = o.Id, fulfillmentComplete = true, programIds = shopIds }));
+            var group = hub.Clients.Group($"user-{order.UserId}");
+            await group.SendAsync("PurchaseFlowProcessing", JsonSerializer.Serialize(new { userId = order.UserId, orderId = order.Id, orderNumber = order.Id.ToString(), phase = "processing" }));
+            await group.SendAsync("PurchaseFlowCompleted", JsonSerializer.Serialize(new { userId = order.UserId, orderId = order.Id, fulfillmentComplete = true, programIds = shopIds }));
             await group.SendAsync("PurchaseCompleted", JsonSerializer.Serialize(new { programIds = shopIds }));
             return Results.Json(true);
         });
         app.MapPost("test/devices/{serial}/test", async (string serial) =>
         {
             int userId;
-            lock (s.Lock)
+            lock (state.Lock)
             {
-                if (s.DeviceBySerial(serial) is not { } d) return nf;
-                userId = d.UserId;
+                if (state.DeviceBySerial(serial) is not { } device) return notFound;
+                userId = device.UserId;
             }
             await hub.Clients.Group($"user-{userId}").SendAsync("Test", serial);
             return empty;

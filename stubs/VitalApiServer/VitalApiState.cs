@@ -7,7 +7,12 @@ using ICSharpCode.SharpZipLib.Zip;
 
 namespace VitalApiServer;
 
-internal sealed class User { public int Id { get; set; } public string Email { get; set; } = ""; public string Password { get; set; } = ""; }
+internal sealed class User
+{
+    public int Id { get; set; }
+    public string Email { get; set; } = "";
+    public string Password { get; set; } = "";
+}
 
 internal sealed class Device
 {
@@ -37,9 +42,22 @@ internal sealed class VitalProgram
     public Dictionary<string, string> SubCategoryNames { get; set; } = new();
 }
 
-internal sealed class Order { public long Id { get; set; } public int UserId { get; set; } public int DeviceId { get; set; } public List<int> ProgramIds { get; set; } = new(); public bool Paid { get; set; } }
+internal sealed class Order
+{
+    public long Id { get; set; }
+    public int UserId { get; set; }
+    public int DeviceId { get; set; }
+    public List<int> ProgramIds { get; set; } = new();
+    public bool Paid { get; set; }
+}
 
-internal sealed class Package { public int Id { get; set; } public int DeviceId { get; set; } public string PackageName { get; set; } = ""; public List<int> ProgramIds { get; set; } = new(); }
+internal sealed class Package
+{
+    public int Id { get; set; }
+    public int DeviceId { get; set; }
+    public string PackageName { get; set; } = "";
+    public List<int> ProgramIds { get; set; } = new();
+}
 
 internal sealed class Seed
 {

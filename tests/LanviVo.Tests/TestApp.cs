@@ -12,6 +12,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
+using VitalApiServer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
