@@ -80,7 +80,8 @@ public class ZipExtractor : IZipExtractor
             // Entry names are relative to sourceDir, for example "sub\a.txt", and use the platform
             // separator as returned.
             var relativePath = Path.GetRelativePath(sourceDir, file);
-            var entry = new ZipEntry(relativePath);
+            // Each entry is AES-256 encrypted, not with the legacy ZIP stream cipher.
+            var entry = new ZipEntry(relativePath) { AESKeySize = 256 };
             zipStream.PutNextEntry(entry);
 
             using var fileReader = File.OpenRead(file);

@@ -21,6 +21,8 @@ public class PlatformTests
         var extractor = new ZipExtractor(NullLogger<ZipExtractor>.Instance);
 
         extractor.CreatePasswordProtectedZip(source, zip, "VB000001-AAAA0001");
+        using (var created = new ICSharpCode.SharpZipLib.Zip.ZipFile(zip))
+            Assert.All(created.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>(), entry => Assert.Equal(256, entry.AESKeySize));
         extractor.Extract(zip, dir.Sub("out"), "VB000001-AAAA0001");
 
         Assert.Equal("program A", File.ReadAllText(Path.Combine(dir.Path, "out", "000", "a.vbp")));

@@ -112,9 +112,9 @@ public class WindowsTrayIconService : ITrayIconService, IDisposable
             nid.hIcon = GetDefaultIcon();
             SetTip(ref nid, tooltip);
 
-            // The return value is ignored, so the icon is marked visible even if the shell rejects
-            // it.
-            Shell_NotifyIcon(NIM_ADD, ref nid);
+            // A visible icon is modified, so a repeated call updates its tooltip. The return value
+            // is ignored, so the icon is marked visible even if the shell rejects it.
+            Shell_NotifyIcon(_isVisible ? NIM_MODIFY : NIM_ADD, ref nid);
             _isVisible = true;
             _logger.LogInformation("Tray icon shown: {Tooltip}", tooltip);
         }
