@@ -20,6 +20,9 @@ public partial class DashboardPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        // Re-attached after OnDisappearing detached it; removing first keeps a single subscription.
+        _viewModel.PackagePanel.EditingPrograms.CollectionChanged -= OnEditingProgramsChanged;
+        _viewModel.PackagePanel.EditingPrograms.CollectionChanged += OnEditingProgramsChanged;
         // The user display is refreshed before the device refresh is awaited, so it updates
         // without waiting for that call.
         _viewModel.RefreshUserDisplay();
