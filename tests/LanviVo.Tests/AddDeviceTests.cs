@@ -50,6 +50,19 @@ public class AddDeviceFlowTests
         Assert.Equal(1, (await api.SerialAsync("VB000003-AAAA0003")).UserId);
     }
 
+    [Fact]
+    public async Task EditingAValidatedSerial_NeedsANewValidationBeforeTheStickRegistersIt()
+    {
+        await using var app = await TestApp.StartAsync();
+        var add = await ValidateAsync(app, "VB000003-AAAA0003");
+
+        add.SerialPart2 = "AAAA0009";
+        WeakReferenceMessenger.Default.Send(new UsbConnectedMessage(app.Stick.Root));
+
+        Assert.False(add.IsUsbConnected);
+        Assert.Equal(0, (await app.Get<Core.Services.ApiService>().Client.SerialAsync("VB000003-AAAA0003")).UserId);
+    }
+
     [Theory]
     [InlineData("VB000009-AAAA0009", "Wrong serial number.")]
     [InlineData("VB000004-AAAA0004", "This device is already registered to an account.")]

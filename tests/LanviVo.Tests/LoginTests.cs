@@ -21,6 +21,30 @@ public class LoginTests
     }
 
     [Fact]
+    public async Task LoginWithoutRememberMe_ClearsCredentialsSavedEarlier()
+    {
+        await using var app = await TestApp.StartAsync();
+        app.Credentials.Saved = (TestApp.Anna, TestApp.AnnaPassword);
+
+        await app.LogInAsync();
+
+        Assert.Null(app.Credentials.Saved);
+    }
+
+    [Fact]
+    public async Task LostHub_CountsAsDisconnectedWhileItReconnects()
+    {
+        await using var app = await TestApp.StartAsync();
+        var hub = app.Get<SignalRClientService>();
+        await hub.StartAsync();
+        Assert.True(hub.IsConnected);
+
+        await app.StopServerAsync();
+
+        await TestApp.Eventually(() => !hub.IsConnected);
+    }
+
+    [Fact]
     public async Task WrongPassword_ShowsLoginFailedAndStays()
     {
         await using var app = await TestApp.StartAsync();

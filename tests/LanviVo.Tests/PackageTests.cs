@@ -79,6 +79,18 @@ public class PackageTests
     }
 
     [Fact]
+    public async Task FailedLoadForAnotherDevice_DropsThePreviousDevicesPackagesAndShowsTheError()
+    {
+        await using var app = await TestApp.StartAsync();
+        var panel = (await OpenAsync(app)).PackagePanel;
+
+        await panel.LoadPackagesAsync(99, "VB000099-AAAA0099", "[101]");
+
+        Assert.Empty(panel.Packages);
+        Assert.NotNull(panel.ErrorMessage);
+    }
+
+    [Fact]
     public async Task Delete_AsksFirstAndKeepsThePackageWhenDeclined()
     {
         await using var app = await TestApp.StartAsync();
@@ -123,6 +135,18 @@ public class PackageTests
         Assert.Equal("kept", File.ReadAllText(Path.Combine(startdir, "settings.ini")));
         Assert.Equal("Package \"Evening\" uploaded.", panel.UploadStatusText);
         await TestApp.Eventually(() => dashboard.ActivePackageDisplay == "Evening");
+    }
+
+    [Fact]
+    public void CopyFilesRecursively_CreatesAMissingTargetForTopLevelFiles()
+    {
+        using var dir = new TempFolder();
+        File.WriteAllText(Path.Combine(dir.Sub("source"), "playlist.txt"), "502");
+
+        new CommonService(Microsoft.Extensions.Logging.Abstractions.NullLogger<CommonService>.Instance)
+            .CopyFilesRecursively(Path.Combine(dir.Path, "source"), Path.Combine(dir.Path, "startdir"));
+
+        Assert.Equal("502", File.ReadAllText(Path.Combine(dir.Path, "startdir", "playlist.txt")));
     }
 
     [Fact]

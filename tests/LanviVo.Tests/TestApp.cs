@@ -124,6 +124,9 @@ public sealed class TestApp : IAsyncDisposable
     /// <summary>Pays an order (Anna's seeded order 1 holds programs 1 and 2 for device 1) as a test's own step.</summary>
     public Task PayAsync(long orderId) => PostAsync($"/test/orders/{orderId}/pay");
 
+    /// <summary>Stops the stand-in server, as a network drop would end the hub's connection.</summary>
+    public Task StopServerAsync() => _server!.StopAsync();
+
     public async ValueTask DisposeAsync()
     {
         // The view models of one test stop receiving messages before the next test starts.

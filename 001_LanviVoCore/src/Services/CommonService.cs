@@ -16,6 +16,8 @@ public class CommonService
     /// </summary>
     public void CopyFilesRecursively(string sourcePath, string targetPath)
     {
+        // The target root is created too, for a source that holds only top-level files.
+        Directory.CreateDirectory(targetPath);
         foreach (var dir in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
             Directory.CreateDirectory(dir.Replace(sourcePath, targetPath));
 

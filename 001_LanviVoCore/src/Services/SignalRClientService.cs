@@ -41,12 +41,19 @@ public partial class SignalRClientService : ObservableObject, IAsyncDisposable
             .WithAutomaticReconnect(new ExponentialBackoffRetryPolicy())
             .Build();
 
-        // Only a final close lands here; automatic reconnect attempts do not, so IsConnected stays
-        // true while retries are running.
+        // Only a final close lands here; a lost connection that automatic reconnect retries
+        // raises Reconnecting below.
         _connection.Closed += async (error) =>
         {
             IsConnected = false;
             _logger.LogWarning(error, "SignalR connection closed");
+            await Task.CompletedTask;
+        };
+
+        _connection.Reconnecting += async (error) =>
+        {
+            IsConnected = false;
+            _logger.LogWarning(error, "SignalR connection lost, reconnecting");
             await Task.CompletedTask;
         };
 

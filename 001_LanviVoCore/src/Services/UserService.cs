@@ -68,11 +68,15 @@ public partial class UserService : ObservableObject
     /// </summary>
     public async Task SaveCredentialsAsync()
     {
-        // With RememberMe off nothing is written, but any earlier saved entry is left in the
+        // With RememberMe off nothing is written, and any earlier saved entry is removed from the
         // store.
         if (RememberMe && !string.IsNullOrEmpty(UserName))
         {
             await _credentialStore.SaveCredentialsAsync(UserName, Password);
+        }
+        else if (!RememberMe)
+        {
+            await _credentialStore.ClearCredentialsAsync();
         }
     }
 

@@ -62,6 +62,8 @@ public partial class AddDeviceViewModel : ObservableObject, IRecipient<UsbConnec
 
     partial void OnSerialPart1Changed(string value)
     {
+        // An edited serial must be validated again before a connected stick registers it.
+        ResetSerialValidation();
         if (_applyingSerialSplit)
         {
             return;
@@ -98,6 +100,7 @@ public partial class AddDeviceViewModel : ObservableObject, IRecipient<UsbConnec
 
     partial void OnSerialPart2Changed(string value)
     {
+        ResetSerialValidation();
         if (_applyingSerialSplit)
         {
             return;
@@ -128,6 +131,13 @@ public partial class AddDeviceViewModel : ObservableObject, IRecipient<UsbConnec
     }
 
     private bool _applyingSerialSplit;
+
+    private void ResetSerialValidation()
+    {
+        IsSerialValid = false;
+        IsWaitingForUsb = false;
+        _detectedDeviceId = null;
+    }
 
     private static void SplitSerialInput(string? raw, out string part1, out string part2)
     {
@@ -279,6 +289,8 @@ public partial class AddDeviceViewModel : ObservableObject, IRecipient<UsbConnec
                 _detectedDeviceId = serialCheck.Id;
                 IsSerialValid = true;
                 IsWaitingForUsb = true;
+                // A new wait: a connect handled for an earlier, failed registration no longer counts.
+                IsUsbConnected = false;
                 StatusText = _loc.GetString("SerialValidConnectUsb");
                 _logger.LogInformation("Serial {Serial} validated, deviceId={DeviceId}", FullSerial, _detectedDeviceId);
 

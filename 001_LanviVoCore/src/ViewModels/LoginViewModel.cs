@@ -229,10 +229,7 @@ public partial class LoginViewModel : ObservableValidator
             _userService.RememberMe = RememberMe;
             _userService.IsLoggedIn = true;
 
-            if (RememberMe)
-            {
-                await _userService.SaveCredentialsAsync();
-            }
+            await _userService.SaveCredentialsAsync();
 
             _logger.LogInformation(
                 "Login successful for {Email}, userId={UserId}",

@@ -136,8 +136,8 @@ public partial class PackageManagementViewModel : ObservableObject, IRecipient<A
 
         HasNoPackages = false;
 
-        // On a load failure the old Packages stay shown and HasNoPackages stays false; only the
-        // log records the error.
+        // On a load failure the old Packages are cleared and the error is shown; HasNoPackages
+        // stays false.
         try
         {
             var response = await _apiService.Client.GetDeviceprogrampackagesAsync(deviceId);
@@ -156,6 +156,8 @@ public partial class PackageManagementViewModel : ObservableObject, IRecipient<A
         }
         catch (Exception ex)
         {
+            Packages.Clear();
+            ErrorMessage = ex.Message;
             _logger.LogError(ex, "Failed to load packages for device {DeviceId}", deviceId);
         }
         finally
