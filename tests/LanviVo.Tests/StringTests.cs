@@ -25,7 +25,7 @@ public class StringTests
             @"strings:AppStrings\.(\w+)",
             @"public static string (\w+) \{",
         };
-        var sources = new[] { "001_LanviVoCore/src", "002_LanviVoApp/src" }
+        var sources = new[] { "src/LanviVo.Core", "src/LanviVo.App" }
             .SelectMany(d => Directory.EnumerateFiles(Path.Combine(Root, d), "*.*", SearchOption.AllDirectories))
             .Where(f => (f.EndsWith(".cs") || f.EndsWith(".xaml")) && !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"));
         var keys = sources.SelectMany(f => patterns.SelectMany(p => Regex.Matches(File.ReadAllText(f), p).Select(m => m.Groups[1].Value))).ToHashSet();
@@ -38,7 +38,7 @@ public class StringTests
     [Fact]
     public void EveryKeyTheCodeReads_IsInEveryLanguageWithTheSamePlaceholders()
     {
-        var folder = Path.Combine(Root, "002_LanviVoApp/src/Resources/Strings");
+        var folder = Path.Combine(Root, "src/LanviVo.App/Resources/Strings");
         var neutral = Read(Path.Combine(folder, "AppStrings.resx"));
         var keys = KeysTheCodeReads();
         Assert.True(keys.Count > 130);
