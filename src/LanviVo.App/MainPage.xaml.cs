@@ -1,0 +1,9 @@
+namespace LanviVo.App;
+
+public partial class MainPage : Microsoft.Maui.Controls.ContentPage
+{
+    public MainPage()
+    {
+        InitializeComponent();
+    }
+}
