@@ -8,12 +8,12 @@ using LanviVo.Core.Models.Messages;
 using LanviVo.Core.Services;
 using LanviVo.Platform.Windows.Tray;
 using LanviVo.Platform.Windows.Usb;
-using MauiApp = Microsoft.Maui.Controls.Application;
+using MauiApplication = Microsoft.Maui.Controls.Application;
 using MauiWindow = Microsoft.Maui.Controls.Window;
 
 namespace LanviVo.App;
 
-public partial class App : MauiApp
+public partial class App : MauiApplication
 {
     private readonly ILogger<App> _logger;
     private readonly ApiService _apiService;
@@ -180,9 +180,9 @@ public partial class App : MauiApp
                     return;
 
                 var handler = Windows[0].Handler;
-                if (handler?.PlatformView is Microsoft.UI.Xaml.Window mauiWindow)
+                if (handler?.PlatformView is Microsoft.UI.Xaml.Window platformWindow)
                 {
-                    var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(mauiWindow);
+                    var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(platformWindow);
                     // 9 is SW_RESTORE, which restores a minimized window before it is brought to
                     // the foreground.
                     ShowWindow(hwnd, 9);
@@ -219,12 +219,12 @@ public partial class App : MauiApp
     /// </summary>
     private PInvoke.SubclassProc? _wndProcDelegate;
 
-    private void HookWindowMessages(Microsoft.Maui.Controls.Window window)
+    private void HookWindowMessages(MauiWindow window)
     {
-        if (window.Handler?.PlatformView is not Microsoft.UI.Xaml.Window w)
+        if (window.Handler?.PlatformView is not Microsoft.UI.Xaml.Window platformWindow)
             return;
 
-        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(w);
+        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(platformWindow);
         // Fixed subclass id for this hook; SetWindowSubclass treats a repeat call with the same
         // callback and id as an update, not a second subclass.
         nuint subclassId = 1;
@@ -237,9 +237,9 @@ public partial class App : MauiApp
             // WM_USER + 1, the callback message id for tray icon notifications; it has to match
             // the one the tray service uses when it creates the icon.
             const uint WM_TRAYICON = 0x0400 + 1;
-            if (msg == WM_TRAYICON && _trayIconService is WindowsTrayIconService tiRef)
+            if (msg == WM_TRAYICON && _trayIconService is WindowsTrayIconService trayIcon)
             {
-                tiRef.HandleTrayMessage(lParam);
+                trayIcon.HandleTrayMessage(lParam);
             }
             // Every message, handled or not, goes on to DefSubclassProc so the window keeps its
             // normal behaviour.
@@ -248,9 +248,9 @@ public partial class App : MauiApp
         PInvoke.SetWindowSubclass(hwnd, _wndProcDelegate, subclassId, 0);
         _logger.LogInformation("Windows message hook installed for USB detection");
 
-        if (_trayIconService is WindowsTrayIconService iSvc)
+        if (_trayIconService is WindowsTrayIconService trayIcon)
         {
-            iSvc.ShowWithHandle(hwnd, "VitalMobil");
+            trayIcon.ShowWithHandle(hwnd, "VitalMobil");
         }
     }
 

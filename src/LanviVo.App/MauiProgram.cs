@@ -18,7 +18,7 @@ public static class MauiProgram
         // The resource name is the default namespace plus the file name, so the settings file
         // must be an embedded resource at the project root; renaming or moving it yields a
         // null stream and the app runs on defaults.
-        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"LanviVo.App.appsettings.json");
+        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("LanviVo.App.appsettings.json");
         if (stream != null)
         {
             // The stream is disposed when this method returns, which is only safe because
@@ -80,7 +80,7 @@ public static class MauiProgram
             .AddSingleton<LanviVo.Core.Interfaces.IAutoRunService, LanviVo.Platform.Windows.Registry.WindowsAutoRunService>()
             .AddSingleton<LanviVo.Core.Interfaces.IUpdateService, LanviVo.Platform.Windows.Update.VelopackUpdateService>();
         builder.Services
-            .Configure<LanviVo.Core.Options.ShopOptions>(builder.Configuration.GetSection("Shop"));
+            .Configure<LanviVo.Core.Options.ShopOptions>(builder.Configuration.GetSection(LanviVo.Core.Options.ShopOptions.SectionName));
         // Clearing the default providers makes NLog the only log output, so messages appear
         // only where the NLog configuration sends them.
         builder.Logging.ClearProviders();

@@ -1,5 +1,4 @@
 using System.Collections.Specialized;
-using Dispatching = Microsoft.Maui.ApplicationModel.MainThread;
 using LanviVo.Core.ViewModels;
 
 namespace LanviVo.App.Views;
@@ -49,7 +48,7 @@ public partial class DashboardPage : ContentPage
 
         // Queued rather than run inline, so the scroll happens after this collection-change
         // handler has returned.
-        Dispatching.BeginInvokeOnMainThread(() =>
+        MainThread.BeginInvokeOnMainThread(() =>
         {
             EditingProgramsList.ScrollTo(lastItem, position: ScrollToPosition.End, animate: true);
         });

@@ -1,14 +1,16 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using LanviVo.Core.Interfaces;
 using LanviVo.Core.Models.Enums;
+using LanviVo.Core.Models.Messages;
 using LanviVo.Core.Services;
 
 namespace LanviVo.Core.ViewModels;
 
-public partial class ProgramCatalogViewModel : ObservableObject, CommunityToolkit.Mvvm.Messaging.IRecipient<Models.Messages.PurchaseCompletedMessage>, CommunityToolkit.Mvvm.Messaging.IRecipient<Models.Messages.PurchaseFlowProcessingMessage>, CommunityToolkit.Mvvm.Messaging.IRecipient<Models.Messages.PurchaseFlowCompletedMessage>, CommunityToolkit.Mvvm.Messaging.IRecipient<Models.Messages.EditingPackageChangedMessage>
+public partial class ProgramCatalogViewModel : ObservableObject, IRecipient<PurchaseCompletedMessage>, IRecipient<PurchaseFlowProcessingMessage>, IRecipient<PurchaseFlowCompletedMessage>, IRecipient<EditingPackageChangedMessage>
 {
     private readonly ApiService _apiService;
     private readonly PurchaseService _purchaseService;
@@ -107,7 +109,7 @@ public partial class ProgramCatalogViewModel : ObservableObject, CommunityToolki
         _alertService = alertService;
         // The default messenger holds this recipient weakly and routes each of the four message
         // types to its Receive overload.
-        CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.RegisterAll(CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default, this);
+        WeakReferenceMessenger.Default.RegisterAll(this);
         _localizationService.CultureChanged += OnLocalizationCultureChanged;
         Categories.Add(L("CatalogFilterAll"));
     }
@@ -416,11 +418,10 @@ public partial class ProgramCatalogViewModel : ObservableObject, CommunityToolki
         // Only purchased programs can be sent to the package being edited.
         if (program is null || !program.IsPurchased) return;
         _logger.LogInformation("Adding {Name} to current package", program.Name);
-        CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default,
-            new Models.Messages.AddProgramToPackageMessage(program.Id, program.Name, program.Category));
+        WeakReferenceMessenger.Default.Send(new AddProgramToPackageMessage(program.Id, program.Name, program.Category));
     }
 
-    public void Receive(Models.Messages.PurchaseCompletedMessage message)
+    public void Receive(PurchaseCompletedMessage message)
     {
         // During a checkout the flow-completed message marks the whole order, so single purchase
         // notifications are ignored while the watch is active. Outside a checkout they are applied
@@ -431,7 +432,7 @@ public partial class ProgramCatalogViewModel : ObservableObject, CommunityToolki
         }
     }
 
-    public void Receive(Models.Messages.PurchaseFlowProcessingMessage message)
+    public void Receive(PurchaseFlowProcessingMessage message)
     {
         // Flow messages for another user are ignored even while a checkout is being watched.
         if (!_purchaseFlowWatchActive || message.Payload.UserId != _userService.UserId)
@@ -439,7 +440,7 @@ public partial class ProgramCatalogViewModel : ObservableObject, CommunityToolki
         _logger.LogInformation("Purchase flow processing (order {OrderId}), waiting for fulfillment", message.Payload.OrderId);
     }
 
-    public void Receive(Models.Messages.PurchaseFlowCompletedMessage message)
+    public void Receive(PurchaseFlowCompletedMessage message)
     {
         if (!_purchaseFlowWatchActive || message.Payload.UserId != _userService.UserId)
             return;
@@ -500,7 +501,7 @@ public partial class ProgramCatalogViewModel : ObservableObject, CommunityToolki
         CartCount = CartItems.Count;
     }
 
-    public void Receive(Models.Messages.EditingPackageChangedMessage message)
+    public void Receive(EditingPackageChangedMessage message)
     {
         foreach (var item in AllPrograms)
         {

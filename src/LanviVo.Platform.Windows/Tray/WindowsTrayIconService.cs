@@ -196,7 +196,7 @@ public class WindowsTrayIconService : ITrayIconService, IDisposable
     private static nint GetDefaultIcon()
     {
         // IDI_APPLICATION = 32512
-        return LoadIcon(nint.Zero, (nint)32512);
+        return LoadIcon(nint.Zero, 32512);
     }
 
     /// <summary>
